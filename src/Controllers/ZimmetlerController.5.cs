@@ -1,0 +1,258 @@
+using LeiheVerwaltung.Models;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Memory;
+
+namespace LeiheVerwaltung.Controllers
+{
+    public partial class ZimmetlerController : ControllerBase
+    {
+        public async Task<IActionResult> Tumu()
+        {
+            var data = await _context.Zimmetler
+                .Include(z => z.Tablet)
+                .Include(z => z.Kullanici)
+                .OrderByDescending(z => z.ZimmetTarihi).ToListAsync();
+
+            // Foto sayılarını tek sorguda al (N+1 önleme)
+            var fotoSayilari = await _context.ZimmetBilder
+                .GroupBy(b => b.ZimmetId)
+                .Select(g => new { ZimmetId = g.Key, Count = g.Count() })
+                .ToDictionaryAsync(x => x.ZimmetId, x => x.Count);
+
+            foreach (var z in data)
+                z.FotoAnzahl = fotoSayilari.GetValueOrDefault(z.Id, 0);
+
+            return Ok(data);
+        }
+
+        public async Task<IActionResult> IadeAl(int id, [FromBody] IadeDto dto)
+        {
+            await using var transaction = await _context.Database.BeginTransactionAsync();
+            try
+            {
+                string islemYapanId = Request.Headers["Personel-Id"].ToString();
+                var kullanici = await _context.Kullanicilar.FindAsync(islemYapanId);
+
+                var zimmet = await _context.Zimmetler
+                    .Include(z => z.Kullanici)
+                    .FirstOrDefaultAsync(z => z.Id == id);
+
+                if (zimmet == null)
+                    return NotFound("Zimmet kaydı bulunamadı.");
+
+                if (zimmet.TeslimAlanId == null)
+                {
+                    bool tabletAktifMi = await _context.Zimmetler
+                        .AnyAsync(z => z.TabletId == dto.TabletId && z.TeslimAlanId == null && z.Id != id);
+
+                    if (tabletAktifMi)
+                        return BadRequest("Bu tablet hala aktif bir zimmetle kullanımda.");
+
+                    var vertrag = await _context.Vertrag.FirstOrDefaultAsync(v => v.Id == 1);
+                    if (vertrag != null)
+                    {
+                        var alislar = await _context.Zimmetler
+                            .Where(z => z.TabletId == dto.TabletId && z.TeslimAlanId == null)
+                            .Select(z => z.ZimmetTarihi)
+                            .ToListAsync();
+
+                        if (alislar.Any())
+                        {
+                            var planlananIadeTarihi = alislar
+                                .Select(t => (DateTime?)t.AddDays(vertrag.KullaniciInDays))
+                                .Min();
+                            if (planlananIadeTarihi != null)
+                            {
+                                int result = -1;
+                                if (kullanici != null&&kullanici.FirmaKullanici==null)
+                                    result = await LeiheFunctions.KiraSonlandirAsync(
+                                        _context,
+                                        dto.TabletId,
+                                        planlananIadeTarihi.Value);
+                                else if(kullanici != null && kullanici.FirmaKullanici != null)
+                                    result = await LeiheFunctions.KiraSonlandirFirma(
+                                        _context,
+                                        dto.TabletId,
+                                        planlananIadeTarihi.Value);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex) { }
+            try
+            {
+                string islemYapanId = Request.Headers["Personel-Id"].ToString();
+                var kullanici = await _context.Kullanicilar.FindAsync(islemYapanId);
+
+                var zimmet = await _context.Zimmetler
+                    .Include(z => z.Kullanici)
+                    .FirstOrDefaultAsync(z => z.Id == id);
+
+                if (zimmet == null)
+                    return NotFound("Zimmet kaydı bulunamadı.");
+
+                zimmet.IadeTarihi = DateTime.Now;
+                zimmet.TeslimAlanId = islemYapanId;
+                zimmet.AlisKondu = dto.AlisKondu;
+                zimmet.KullanimDurumu = false;
+                zimmet.SSID = string.Empty;
+
+                if (zimmet.SsPass == "****")
+                {
+                    string? encryptedSsPass = await _context.Tabletler
+                        .Where(t => t.TabletId == dto.TabletId)
+                        .Select(t => t.SsidPass)
+                        .FirstOrDefaultAsync();
+
+                    string? hashedPassword = _passwordEncryptionService.DecryptPassword(encryptedSsPass);
+                    zimmet.SsPass = hashedPassword != null ? "****" : null;
+                }
+
+                // Tablet durumunu güncelle
+                var tablet = await _context.Tabletler.FindAsync(dto.TabletId);
+                if (tablet != null)
+                {
+                    tablet.TabletStatu = dto.Status;
+                    tablet.FonksiyonelStatu = dto.FonksiyonelDurum;
+                }
+
+                // Son durumu göndermek için hafif zimmet bilgilerini tabletin en son zimmet kaydından çek.
+                var sonDto = await _context.Zimmetler
+                    .Where(z => z.TabletId == dto.TabletId)
+                    .OrderByDescending(z => z.ZimmetTarihi)
+                    .Select(t => new
+                    {
+                        t.UserId,
+                        t.Kullanici.Isim,
+                        t.TeslimAlindigiTarih,
+                        t.IstenilenIadeTarihi,
+                        t.IadeTarihi,
+                        t.TabletSeriNo
+                    })
+                    .FirstOrDefaultAsync();
+
+                // Print Worker için de aynı bilgileri önceden çek
+                var tabletModelAdi = await _context.Tabletler
+                    .Where(t => t.TabletId == dto.TabletId)
+                    .Select(t => t.TabletModel.ModelAdi)
+                    .FirstOrDefaultAsync();
+
+                var iadeAlanKisi = await _context.Kullanicilar
+                    .Where(k => k.Id == zimmet.TeslimAlanId)
+                    .Select(k => k.Isim)
+                    .FirstOrDefaultAsync();
+
+                await _context.SaveChangesAsync();
+                await transaction.CommitAsync();
+
+                var tabletAdi = await _context.Tabletler
+                    .Where(t => t.TabletId == dto.TabletId)
+                    .Select(t => t.TabletModel.ModelAdi)
+                    .FirstOrDefaultAsync() ?? "Bilinmeyen Tablet";
+
+                var tabletSeriNo = zimmet.TabletSeriNo ?? "Bilinmeyen";
+                var personelAd = await _context.Kullanicilar
+                    .Where(b => b.Id == islemYapanId)
+                    .Select(b => b.Isim)
+                    .FirstOrDefaultAsync() ?? "Bilinmeyen Personel";
+
+                // Bildirim ve mail içeriğinde personel adını kullan
+                var bildirimBaslik = $"🔔 Tablet Teslim Alındı";
+                var bildirimMesaj = $"{tabletSeriNo} seri nolu {tabletAdi} marka tablet veren {zimmet.Kullanici?.Isim ?? "Bilinmeyen"} adlı personelden {personelAd} tarafından teslim alındı.";
+                var bildirimSayfa = "Serviste";
+
+                // Bildirimleri oluştur
+                var adimBildirimler = new List<Bildirim>();
+
+                var bildirimGonderilecekKullanicilar = await _context.Kullanicilar
+                    .Where(u => u.TaskIzin && u.Id != islemYapanId && u.GorevId == 1010)
+                    .ToListAsync();
+
+                foreach (var kullanici2 in bildirimGonderilecekKullanicilar)
+                    adimBildirimler.Add(new Bildirim
+                    {
+                        Id = Guid.NewGuid(),
+                        Title = bildirimBaslik,
+                        Message = bildirimMesaj,
+                        SayfaAdi = bildirimSayfa,
+                        UserId = kullanici2.Id,
+                        KullanimDurumu = false,
+                        OlusturmaTarihi = ZamanYardimcisi.Simdi,
+                        IstekId = null,
+                        ZimmetId = null
+                    });
+
+                // Toplu kayıt
+                if (adimBildirimler.Any())
+                {
+                    _context.Bildirimler.AddRange(adimBildirimler);
+                    await _context.SaveChangesAsync();
+                }
+
+                // SignalR bildirimlerini Background Service ile gönder
+                var realTimeJobs = _backgroundJobService.PrepareRealTimeJobs(adimBildirimler, con: 0);
+                _backgroundJobService.QueueRealTimeNotifications(realTimeJobs.adimRtJobs);
+
+                var onlara = await _context.Kullanicilar
+                    .Where(u => u.MailIzin && u.Id != islemYapanId && u.GorevId == 1010)
+                    .Select(u => u.Email)
+                    .ToListAsync();
+
+                if (onlara != null)
+                {
+                    var hazirMailler = _mailService.PrepareReceivingMailsAsync(
+                        onlara: onlara,
+                        onunla: null,
+                        tabletAdimSeriNo: null,
+                        tabletAdimSeriNos: null,
+                        subject: bildirimBaslik,
+                        message: bildirimMesaj
+                    );
+
+                    _backgroundJobService.QueueEmailNotifications(hazirMailler);
+                }
+
+                string? generatePdf = null;
+                if (sonDto != null)
+                {
+                    generatePdf = await _zimmetPrintService.GeneratePdfAsync(_context, new ZimmetPrintRequest(
+                        RequestType: "Return",
+                        TabletId: dto.TabletId,
+                        TabletTitle: tabletModelAdi,
+                        EmployeeName: iadeAlanKisi,
+                        ReceiverName: sonDto.Isim!,
+                        TakingDate: sonDto.TeslimAlindigiTarih!.Value,
+                        ReturnDate: sonDto.IadeTarihi!.Value,
+                        PlannedReturnDate: sonDto.IstenilenIadeTarihi!.Value,
+                        CustomText: dto.baglangic != null
+                            ? $"Zimmet {dto.baglangic} tarihinden önce iade alındığı için kiralama süresi sonlandırıldı. {dto.AlisKondu}"
+                            : dto.AlisKondu
+                    ));
+
+                    if (generatePdf != null)
+                    {
+                        await _backgroundJobService.EnqueueZimmetPrintReturnPersistAsync(
+                            generatePdf,
+                            pdfType: "Return",
+                            tabletSeriNo: sonDto.TabletSeriNo,
+                            tabletId: dto.TabletId);
+                    }
+                }
+
+                return Ok(new
+                {
+                    success = true,
+                    message = "Cihaz iadesi başarıyla tamamlandı, sarfiyat tarihçesi oluşturuldu ve bildirimler gönderildi.",
+                    generatePdf = generatePdf
+                });
+            }
+            catch (Exception ex)
+            {
+                await transaction.RollbackAsync();
+                return StatusCode(500, $"İade işlemi sırasında bir hata oluştu: {ex.Message} Inner: {ex.InnerException?.Message ?? "Yok"}");
+            }
+        }
+    }
+}
