@@ -44,7 +44,7 @@ internal class Program
             }
             catch { }
         };
-        SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_e_sqlcipher());
+        SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_sqlite3mc());
 
         // --- Einzelinstanz-Schutz ---
         // Wenn schon eine Instanz läuft (z.B. nach versehentlichem

@@ -7,10 +7,12 @@ using Microsoft.EntityFrameworkCore;
 
 namespace LeiheVerwaltung.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class ZimmetlerController : ControllerBase
 {
+    /// <summary>
+    /// Edit payload for a recorded return. It has the same fields as IadeDto except that
+    /// IadeTarihi is required, so every edit must carry a return date.
+    /// </summary>
     public record RueckgabeBearbeitenDto(
         DateTime IadeTarihi,
         string? RueckgabeBeschreibung,
@@ -49,9 +51,9 @@ public partial class ZimmetlerController : ControllerBase
         // The serializable transaction wraps the overlap check and the save, so a concurrent
         // handover edit on the same device cannot pass the check between read and write; the code
         // check runs inside it as well.
-        await using var tx = await sd.Database.BeginTransactionAsync(IsolationLevel.Serializable);
-        if (!await VerwaltungscodeGuard.IstGueltigAsync(HttpContext, sd)) return StatusCode(403, "Verwaltungscode erforderlich oder falsch.");
-        var z = await sd.Zimmetler.FindAsync(id);
+        await using var tx = await _db.Database.BeginTransactionAsync(IsolationLevel.Serializable);
+        if (!await VerwaltungscodeGuard.IstGueltigAsync(HttpContext, _db)) return StatusCode(403, "Verwaltungscode erforderlich oder falsch.");
+        var z = await _db.Zimmetler.FindAsync(id);
         if (z == null) return NotFound();
         // Only the calendar date is compared: a handover at 23:00 today is accepted, and a date
         // equal to the return day is allowed. A default date is rejected outright.
@@ -75,10 +77,10 @@ public partial class ZimmetlerController : ControllerBase
         z.HatStift = dto.HatStift;
         z.HatStiftLadekabel = dto.HatStiftLadekabel;
         z.HatPanzerglas = dto.HatPanzerglas;
-        await sd.SaveChangesAsync();
+        await _db.SaveChangesAsync();
         // The log is written before the commit, so a failed commit leaves neither the change nor a
         // log entry in place only if the logger shares this transaction.
-        await sf.LogAsync("Ausgabe bearbeitet", "Zimmet", id, $"Alt: {alt}");
+        await _auditService.LogAsync("Ausgabe bearbeitet", "Zimmet", id, $"Alt: {alt}");
         await tx.CommitAsync();
         return NoContent();
     }

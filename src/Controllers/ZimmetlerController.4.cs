@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace LeiheVerwaltung.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class ZimmetlerController : ControllerBase
 {
     [HttpPost]

@@ -7,25 +7,6 @@ namespace LeiheVerwaltung.Controllers
 {
     public partial class ZimmetlerController : ControllerBase
     {
-        public async Task<IActionResult> Tumu()
-        {
-            var data = await _context.Zimmetler
-                .Include(z => z.Tablet)
-                .Include(z => z.Kullanici)
-                .OrderByDescending(z => z.ZimmetTarihi).ToListAsync();
-
-            // Foto sayılarını tek sorguda al (N+1 önleme)
-            var fotoSayilari = await _context.ZimmetBilder
-                .GroupBy(b => b.ZimmetId)
-                .Select(g => new { ZimmetId = g.Key, Count = g.Count() })
-                .ToDictionaryAsync(x => x.ZimmetId, x => x.Count);
-
-            foreach (var z in data)
-                z.FotoAnzahl = fotoSayilari.GetValueOrDefault(z.Id, 0);
-
-            return Ok(data);
-        }
-
         public async Task<IActionResult> IadeAl(int id, [FromBody] IadeDto dto)
         {
             await using var transaction = await _context.Database.BeginTransactionAsync();

@@ -12,18 +12,18 @@ namespace LeiheVerwaltung.Controllers
         // POST api/zimmetler/{id}/rueckgabe
         // Bestehender {id}-Wert ist die ZIMMET-ID (Route ist historisch gewachsen, nicht ändern)
         [HttpPost("{id}/rueckgabe")]
-        public async Task<IActionResult> ReturnZuweisung(int id, [FromBody] RueckgabeDto? dto)
+        public async Task<IActionResult> ReturnZuweisung(int id, [FromBody] IadeDto? dto)
         {
             // The serializable transaction spans the code check, reads, save and audit log. Any
             // early return disposes it without commit, so nothing written here persists unless
             // line 169 is reached.
-            await using var txLoad = await sd.Database.BeginTransactionAsync(
+            await using var txLoad = await _db.Database.BeginTransactionAsync(
                 System.Data.IsolationLevel.Serializable);
 
-            if (!await VerwaltungscodeGuard.IstGueltigAsync(HttpContext, sd))
+            if (!await VerwaltungscodeGuard.IstGueltigAsync(HttpContext, _db))
                 return StatusCode(403, "Verwaltungscode erforderlich oder falsch.");
 
-            var zimmet = await sd.Zimmetler
+            var zimmet = await _db.Zimmetler
                 .Include(z => z.Tablet)
                 .Include(z => z.Kullanici)
                 .FirstOrDefaultAsync(z => z.Id == id);
@@ -38,7 +38,7 @@ namespace LeiheVerwaltung.Controllers
             if (returnDate.Date > DateTime.Today || returnDate.Date < zimmet.ZimmetTarihi.Date)
                 return BadRequest("Das Rückgabedatum muss zwischen Ausgabe und heute liegen.");
 
-            await se.EnsureForZimmetAsync(id, false);
+            await _vertragService.EnsureForZimmetAsync(id, false);
 
             // A null or unrecognised status falls back to "Im Lager", so only the two named
             // statuses pass through.
@@ -88,12 +88,12 @@ namespace LeiheVerwaltung.Controllers
                 // This runs before Durum is overwritten, so the rules see the tablet's previous
                 // status alongside the new one.
                 await TabletProblemRules.ApplyReturnAsync(
-                    sd, zimmet.Tablet, tabletDurum, dto?.GemeldetNotiz);
+                    _db, zimmet.Tablet, tabletDurum, dto?.GemeldetNotiz);
                 // The old status is captured before overwriting so the log entry records the
                 // transition.
                 string oldStatus = zimmet.Tablet.Durum;
                 zimmet.Tablet.Durum = tabletDurum;
-                sd.TabletStatusLog.Add(new TabletStatusLog
+                _db.TabletStatusLog.Add(new TabletStatusLog
                 {
                     TabletId  = zimmet.TabletId,
                     VonDurum  = oldStatus,
@@ -107,7 +107,7 @@ namespace LeiheVerwaltung.Controllers
             if (zimmet.Kullanici != null)
             {
                 // Gibt es noch weitere aktive Zimmets?
-                bool otherActive = await sd.Zimmetler.AnyAsync(
+                bool otherActive = await _db.Zimmetler.AnyAsync(
                     z => z.KullaniciId == zimmet.KullaniciId &&
                          z.Aktif && z.Id != id);
 
@@ -117,7 +117,7 @@ namespace LeiheVerwaltung.Controllers
                 if (!otherActive && zimmet.Kullanici.Typ != "Lehrkraft"
                     && (zimmet.Kullanici.AbgangsDatum is null || zimmet.Kullanici.AbgangsDatumVonKlasse))
                 {
-                    var andereRuecknahmen = await sd.Zimmetler
+                    var andereRuecknahmen = await _db.Zimmetler
                         .Where(z => z.KullaniciId == zimmet.KullaniciId &&
                                     z.Id != id && !z.Aktif && z.IadeTarihi != null)
                         .Select(z => z.IadeTarihi)
@@ -133,7 +133,7 @@ namespace LeiheVerwaltung.Controllers
                     {
                         // A class name without a row or without a departure date leaves the
                         // borrower unchanged.
-                        var klassenAbgang = await sd.Schulklassen
+                        var klassenAbgang = await _db.Schulklassen
                             .Where(s => s.Name == zimmet.Kullanici.Klasse)
                             .Select(s => s.AbgangsDatum)
                             .FirstOrDefaultAsync();
@@ -176,7 +176,7 @@ namespace LeiheVerwaltung.Controllers
                 // latest return.
                 if (!otherActive && zimmet.Kullanici is { Typ: not "Lehrkraft", AbgangsDatum: not null, AbgangsDatumVonKlasse: false })
                 {
-                    var ruecknahmen = await sd.Zimmetler
+                    var ruecknahmen = await _db.Zimmetler
                         .Where(z => z.KullaniciId == zimmet.KullaniciId &&
                                     z.Id != id && !z.Aktif && z.IadeTarihi != null)
                         .Select(z => z.IadeTarihi)
@@ -188,9 +188,9 @@ namespace LeiheVerwaltung.Controllers
             }
 
             // Saving comes before the audit entry, and both sit inside the transaction.
-            await sd.SaveChangesAsync();
+            await _db.SaveChangesAsync();
 
-            await sf.LogAsync("Rückgabe", "Zimmet", id,
+            await _auditService.LogAsync("Rückgabe", "Zimmet", id,
                 $"{zimmet.Tablet?.Marka} {zimmet.Tablet?.Model} " +
                 $"({zimmet.Tablet?.SeriNo}) ← " +
                 $"Schüler-ID {zimmet.KullaniciId} → {tabletDurum}");

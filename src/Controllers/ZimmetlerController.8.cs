@@ -12,8 +12,8 @@ public partial class ZimmetlerController : ControllerBase
     /// Changes an already recorded return: a loan still marked active is refused with 409, so this
     /// edits the date, accessory state and device state of a closed loan.
     /// </summary>
-    [HttpPost("{id}/rueckgabe")]
-    public async Task<IActionResult> Rueckgabe(int id, [FromBody] RueckgabeDto dto)
+    [HttpPost("{id}/rueckgabe-bearbeiten")]
+    public async Task<IActionResult> Rueckgabe(int id, [FromBody] RueckgabeBearbeitenDto dto)
     {
         // The serializable transaction opens before any read, so the overlap check, the
         // departure-date update and the device state are decided on one consistent view; an early
@@ -128,7 +128,7 @@ public partial class ZimmetlerController : ControllerBase
 
         // Saved and logged before commit, so a failing log write rolls the whole change back.
         await _db.SaveChangesAsync();
-        await _log.LogAsync("Rückgabe bearbeitet", "Zimmet", id,
+        await _auditService.LogAsync("Rückgabe bearbeitet", "Zimmet", id,
             $"Alt: {neu}");
         await tx.CommitAsync();
         return NoContent();

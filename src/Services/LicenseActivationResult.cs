@@ -1,6 +1,5 @@
 using LeiheVerwaltung.Controllers;
 using LeiheVerwaltung.Data;
-using LeiheVerwaltung.Localization;
 using LeiheVerwaltung.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Json;
