@@ -20,6 +20,5 @@ public class StartTests
         Assert.NotEqual("SQLite format 3\0", Encoding.ASCII.GetString(kopf));
         string dbKey = File.ReadAllText(Path.Combine(app.DatenOrdner, ".dbkey"));
         Assert.False(Program.IstUnverschluesselterSchluessel(dbKey.Trim()));
-        Assert.Equal(dbKey, File.ReadAllText(Path.Combine(app.DatenOrdner, ".dbkey")));
     }
 }
