@@ -15,6 +15,8 @@ public class LicenseService
     private readonly string _oeffentlicherSchluessel;
     private readonly Func<DateTime> _heute;
     private readonly object _sperre = new();
+    private bool _geladen;
+    private DateTime? _gespeichertBis;
 
     /// <param name="oeffentlicherSchluessel">null: der eingebaute Schlüssel.</param>
     /// <param name="heute">null: DateTime.Today.</param>
@@ -28,8 +30,7 @@ public class LicenseService
 
     public LicenseStatus Status()
     {
-        string? schluessel = File.Exists(_lizenzPfad) ? File.ReadAllText(_lizenzPfad).Trim() : null;
-        if (!Pruefe(schluessel, out DateTime gueltigBis))
+        if (GespeichertBis() is not DateTime gueltigBis)
             return new LicenseStatus(false, null, false, null);
         DateTime heute = _heute().Date;
         return new LicenseStatus(true, gueltigBis, gueltigBis < heute, (gueltigBis - heute).Days);
@@ -53,7 +54,26 @@ public class LicenseService
             var aktuell = Status();
             if (aktuell.Gueltig && gueltigBis < aktuell.GueltigBis) return LicenseActivationResult.NichtNeuer;
             File.WriteAllText(_lizenzPfad, schluessel.Trim());
+            _gespeichertBis = gueltigBis;
             return LicenseActivationResult.Ok;
+        }
+    }
+
+    /// <summary>
+    /// Ablaufdatum des gespeicherten Schlüssels, falls er gültig signiert ist; Datei und Signatur
+    /// werden nur einmal geprüft, nicht bei jeder Anfrage.
+    /// </summary>
+    private DateTime? GespeichertBis()
+    {
+        lock (_sperre)
+        {
+            if (!_geladen)
+            {
+                string? schluessel = File.Exists(_lizenzPfad) ? File.ReadAllText(_lizenzPfad).Trim() : null;
+                _gespeichertBis = Pruefe(schluessel, out DateTime gueltigBis) ? gueltigBis : null;
+                _geladen = true;
+            }
+            return _gespeichertBis;
         }
     }
 
