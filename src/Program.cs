@@ -341,7 +341,7 @@ ON Tabletler (LagerplatzNr);"); } catch {}
         );",
                 "ALTER TABLE Vertraege ADD COLUMN DocxInhalt BLOB NULL;",
                 "ALTER TABLE Vertraege ADD COLUMN DocxDateiname TEXT NULL;",
-                "UPDATE Vertraege SET DocxInhalt = NULL, DocxDateiname = NULL;",
+                "UPDATE Vertraege SET DocxDateiname = NULL WHERE DocxInhalt IS NULL;",
                 "ALTER TABLE Tabletler ADD COLUMN LagerplatzNr INTEGER NULL;",
                 "ALTER TABLE Tabletler ADD COLUMN GemeldetAm TEXT NULL;",
                 "ALTER TABLE Tabletler ADD COLUMN GemeldetNotiz TEXT NULL;",
@@ -895,6 +895,7 @@ h2{color:#5b2d8e;margin-bottom:8px}p{color:#666}</style></head>
                 det.ExecuteNonQuery();
             }
             plaintext.Close();
+            SqliteConnection.ClearAllPools();
 
             // Original → Backup, verschlüsselte DB → original
             string backupPath = dbPath + ".plaintext_bak";
@@ -943,10 +944,11 @@ h2{color:#5b2d8e;margin-bottom:8px}p{color:#666}</style></head>
     DocxInhalt BLOB NULL,
     DocxDateiname TEXT NULL,
     NutzungsbedingungenVersion TEXT NULL,
+    Vertragsnummer TEXT NULL,
     CONSTRAINT FK_Vertraege_Zimmetler_ZimmetId FOREIGN KEY (ZimmetId) REFERENCES Zimmetler (Id) ON DELETE CASCADE
 );");
-                FuehreSqlAus(conn, tx, @"INSERT INTO Vertraege_new (Id, ZimmetId, ErstelltAm, AktualisiertAm, Dateiname, DocxInhalt, DocxDateiname, NutzungsbedingungenVersion)
-SELECT Id, ZimmetId, ErstelltAm, AktualisiertAm, Dateiname, DocxInhalt, DocxDateiname, NutzungsbedingungenVersion
+                FuehreSqlAus(conn, tx, @"INSERT INTO Vertraege_new (Id, ZimmetId, ErstelltAm, AktualisiertAm, Dateiname, DocxInhalt, DocxDateiname, NutzungsbedingungenVersion, Vertragsnummer)
+SELECT Id, ZimmetId, ErstelltAm, AktualisiertAm, Dateiname, DocxInhalt, DocxDateiname, NutzungsbedingungenVersion, Vertragsnummer
 FROM Vertraege;");
                 FuehreSqlAus(conn, tx, "DROP TABLE Vertraege;");
                 FuehreSqlAus(conn, tx, "ALTER TABLE Vertraege_new RENAME TO Vertraege;");

@@ -10,8 +10,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace LeiheVerwaltung.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class ZimmetlerController : ControllerBase
     {
         [HttpPost]
@@ -94,6 +92,7 @@ namespace LeiheVerwaltung.Controllers
                                 throw new ZimmetlerException(ErrorCode.MEHRERE_KAMERAS);
                             }
                         } else {
+                            db.Kameras.Attach(kamera);
                             kamera.VertragId = vertrag.Id;
                         }
 

@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using LeiheVerwaltung.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -12,7 +13,9 @@ namespace LeiheVerwaltung.Controllers
             await using var transaction = await _context.Database.BeginTransactionAsync();
             try
             {
-                string islemYapanId = Request.Headers["Personel-Id"].ToString();
+                string? islemYapanId = User.FindFirstValue(ClaimTypes.NameIdentifier);
+                if (string.IsNullOrEmpty(islemYapanId))
+                    return Unauthorized("İşlemi yapan personel belirlenemedi.");
                 var kullanici = await _context.Kullanicilar.FindAsync(islemYapanId);
 
                 var zimmet = await _context.Zimmetler
@@ -25,7 +28,7 @@ namespace LeiheVerwaltung.Controllers
                 if (zimmet.TeslimAlanId == null)
                 {
                     bool tabletAktifMi = await _context.Zimmetler
-                        .AnyAsync(z => z.TabletId == dto.TabletId && z.TeslimAlanId == null && z.Id != id);
+                        .AnyAsync(z => z.TabletId == zimmet.TabletId && z.TeslimAlanId == null && z.Id != id);
 
                     if (tabletAktifMi)
                         return BadRequest("Bu tablet hala aktif bir zimmetle kullanımda.");
@@ -34,7 +37,7 @@ namespace LeiheVerwaltung.Controllers
                     if (vertrag != null)
                     {
                         var alislar = await _context.Zimmetler
-                            .Where(z => z.TabletId == dto.TabletId && z.TeslimAlanId == null)
+                            .Where(z => z.TabletId == zimmet.TabletId && z.TeslimAlanId == null)
                             .Select(z => z.ZimmetTarihi)
                             .ToListAsync();
 
@@ -49,22 +52,26 @@ namespace LeiheVerwaltung.Controllers
                                 if (kullanici != null&&kullanici.FirmaKullanici==null)
                                     result = await LeiheFunctions.KiraSonlandirAsync(
                                         _context,
-                                        dto.TabletId,
+                                        zimmet.TabletId,
                                         planlananIadeTarihi.Value);
                                 else if(kullanici != null && kullanici.FirmaKullanici != null)
                                     result = await LeiheFunctions.KiraSonlandirFirma(
                                         _context,
-                                        dto.TabletId,
+                                        zimmet.TabletId,
                                         planlananIadeTarihi.Value);
                             }
                         }
                     }
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                return StatusCode(500, $"Kiralama sonlandırılırken bir hata oluştu, iade kaydedilmedi: {ex.Message}");
+            }
+            bool commitEdildi = false;
             try
             {
-                string islemYapanId = Request.Headers["Personel-Id"].ToString();
+                string islemYapanId = User.FindFirstValue(ClaimTypes.NameIdentifier)!;
                 var kullanici = await _context.Kullanicilar.FindAsync(islemYapanId);
 
                 var zimmet = await _context.Zimmetler
@@ -83,7 +90,7 @@ namespace LeiheVerwaltung.Controllers
                 if (zimmet.SsPass == "****")
                 {
                     string? encryptedSsPass = await _context.Tabletler
-                        .Where(t => t.TabletId == dto.TabletId)
+                        .Where(t => t.TabletId == zimmet.TabletId)
                         .Select(t => t.SsidPass)
                         .FirstOrDefaultAsync();
 
@@ -92,16 +99,18 @@ namespace LeiheVerwaltung.Controllers
                 }
 
                 // Tablet durumunu güncelle
-                var tablet = await _context.Tabletler.FindAsync(dto.TabletId);
+                var tablet = await _context.Tabletler.FindAsync(zimmet.TabletId);
                 if (tablet != null)
                 {
                     tablet.TabletStatu = dto.Status;
                     tablet.FonksiyonelStatu = dto.FonksiyonelDurum;
                 }
 
+                await _context.SaveChangesAsync();
+
                 // Son durumu göndermek için hafif zimmet bilgilerini tabletin en son zimmet kaydından çek.
                 var sonDto = await _context.Zimmetler
-                    .Where(z => z.TabletId == dto.TabletId)
+                    .Where(z => z.TabletId == zimmet.TabletId)
                     .OrderByDescending(z => z.ZimmetTarihi)
                     .Select(t => new
                     {
@@ -116,7 +125,7 @@ namespace LeiheVerwaltung.Controllers
 
                 // Print Worker için de aynı bilgileri önceden çek
                 var tabletModelAdi = await _context.Tabletler
-                    .Where(t => t.TabletId == dto.TabletId)
+                    .Where(t => t.TabletId == zimmet.TabletId)
                     .Select(t => t.TabletModel.ModelAdi)
                     .FirstOrDefaultAsync();
 
@@ -125,11 +134,11 @@ namespace LeiheVerwaltung.Controllers
                     .Select(k => k.Isim)
                     .FirstOrDefaultAsync();
 
-                await _context.SaveChangesAsync();
                 await transaction.CommitAsync();
+                commitEdildi = true;
 
                 var tabletAdi = await _context.Tabletler
-                    .Where(t => t.TabletId == dto.TabletId)
+                    .Where(t => t.TabletId == zimmet.TabletId)
                     .Select(t => t.TabletModel.ModelAdi)
                     .FirstOrDefaultAsync() ?? "Bilinmeyen Tablet";
 
@@ -200,7 +209,7 @@ namespace LeiheVerwaltung.Controllers
                 {
                     generatePdf = await _zimmetPrintService.GeneratePdfAsync(_context, new ZimmetPrintRequest(
                         RequestType: "Return",
-                        TabletId: dto.TabletId,
+                        TabletId: zimmet.TabletId,
                         TabletTitle: tabletModelAdi,
                         EmployeeName: iadeAlanKisi,
                         ReceiverName: sonDto.Isim!,
@@ -218,7 +227,7 @@ namespace LeiheVerwaltung.Controllers
                             generatePdf,
                             pdfType: "Return",
                             tabletSeriNo: sonDto.TabletSeriNo,
-                            tabletId: dto.TabletId);
+                            tabletId: zimmet.TabletId);
                     }
                 }
 
@@ -231,6 +240,8 @@ namespace LeiheVerwaltung.Controllers
             }
             catch (Exception ex)
             {
+                if (commitEdildi)
+                    return Ok(new { success = true, message = $"Cihaz iadesi kaydedildi, ancak sonraki adımlarda bir hata oluştu: {ex.Message}", generatePdf = (string?)null });
                 await transaction.RollbackAsync();
                 return StatusCode(500, $"İade işlemi sırasında bir hata oluştu: {ex.Message} Inner: {ex.InnerException?.Message ?? "Yok"}");
             }

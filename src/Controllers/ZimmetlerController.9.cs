@@ -11,9 +11,7 @@ namespace LeiheVerwaltung.Controllers;
 /// <summary>
 /// REST-API für Zimmetler
 /// </summary>
-[ApiController]
-[Route("api/[controller]")]
-public class ZimmetlerController : ControllerBase
+public partial class ZimmetlerController : ControllerBase
 {
 
 
@@ -82,8 +80,8 @@ public class ZimmetlerController : ControllerBase
                 ? query.OrderByDescending(z => z.Name)
                 : query.OrderBy(z => z.Name),
             "surname" => sortDirection == "desc"
-                ? query.OrderByDescending(z => z.Vorname)
-                : query.OrderBy(z => z.Vorname),
+                ? query.OrderByDescending(z => z.Name)
+                : query.OrderBy(z => z.Name),
             "team" => sortDirection == "desc"
                 ? query.OrderByDescending(z => z.Teamzugehoerigkeit)
                 : query.OrderBy(z => z.Teamzugehoerigkeit),
@@ -122,7 +120,7 @@ public class ZimmetlerController : ControllerBase
     public async Task<IActionResult> GetById(int id)
     {
         using var db = await DbService.GetInstanceAsync();
-        var zimmetler = await db.Zimmetlers.FirstOrDefaultAsync(z => z.Id == id);
+        var zimmetler = await db.Zimmetlers.FirstOrDefaultAsync(z => z.Id == id && !z.IstGeloescht);
 
         if (zimmetler == null)
             return NotFound(new { error = "Zimmetler nicht gefunden" });
@@ -151,7 +149,7 @@ public class ZimmetlerController : ControllerBase
     public async Task<IActionResult> Update(int id, [FromBody] Models.Zimmetler model)
     {
         using var db = await DbService.GetInstanceAsync();
-        var existing = await db.Zimmetlers.FirstOrDefaultAsync(z => z.Id == id);
+        var existing = await db.Zimmetlers.FirstOrDefaultAsync(z => z.Id == id && !z.IstGeloescht);
 
         if (existing == null)
             return NotFound(new { error = "Zimmetler nicht gefunden" });
@@ -161,6 +159,7 @@ public class ZimmetlerController : ControllerBase
         existing.ZimmetlerNr = model.ZimmetlerNr;
         existing.PersonalNr = model.PersonalNr;
         existing.Teamzugehoerigkeit = model.Teamzugehoerigkeit;
+        existing.IstBravoLiaCBS = model.Teamzugehoerigkeit == Models.Teamzugehoerigkeit.CBS;
 
         await db.SaveChangesAsync();
         return Ok();
@@ -170,7 +169,7 @@ public class ZimmetlerController : ControllerBase
     public async Task<IActionResult> Delete(int id)
     {
         using var db = await DbService.GetInstanceAsync();
-        var zimmetler = await db.Zimmetlers.FirstOrDefaultAsync(z => z.Id == id);
+        var zimmetler = await db.Zimmetlers.FirstOrDefaultAsync(z => z.Id == id && !z.IstGeloescht);
 
         if (zimmetler == null)
             return NotFound(new { error = "Zimmetler nicht gefunden" });

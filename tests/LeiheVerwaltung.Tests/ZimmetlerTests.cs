@@ -67,6 +67,27 @@ public class ZimmetlerTests
     }
 
     [Fact]
+    public async Task Neustart_BehaeltVertragsdokumentUndNummerAuchMitAlterHtmlSpalte()
+    {
+        string datenHome;
+        int zimmetId;
+        using (var app = new TestApp())
+        {
+            datenHome = app.DatenHome;
+            var (client, _) = await app.AngemeldetAsync();
+            zimmetId = await AusgebenAsync(client, Tablet(app, "SN-150"), Person(app, "Paul Neu"));
+            app.MitDb(db => db.Database.ExecuteSqlRaw("ALTER TABLE Vertraege ADD COLUMN HtmlInhalt TEXT NULL;"));
+        }
+
+        using var neu = new TestApp(datenHome: datenHome);
+        var neuClient = neu.CreateClient();
+        (await neuClient.PostAsJsonAsync("/api/auth/login", new { benutzername = "admin", passwort = "geheim123" })).EnsureSuccessStatusCode();
+
+        Assert.Contains("Paul Neu", await DocumentXmlAsync(await neuClient.GetAsync($"/api/zimmetler/{zimmetId}/vertrag")));
+        Assert.Equal($"{DateTime.Today.Year}-0001", neu.MitDb(db => db.Vertraege.Single().Vertragsnummer));
+    }
+
+    [Fact]
     public async Task Liste_ZeigtAusgabenMitGeraetUndPerson()
     {
         using var app = new TestApp();
