@@ -1,4 +1,3 @@
-// Controllers/ZimmetlerController.cs
 using LeiheVerwaltung.Data;
 using LeiheVerwaltung.Models;
 using LeiheVerwaltung.Services;
