@@ -67,13 +67,13 @@ public partial class ZimmetlerController : ControllerBase
             // Klasse des Schülers inaktiv oder bereits ausgetreten? Dann keine neue Ausgabe.
             if (kullanici.Klasse != null)
             {
-                var wirdAm = await _db.Schulklassen
+                var klasseGesperrt = await _db.Schulklassen
                     .AnyAsync(s =>
                         s.Name == kullanici.Klasse &&
                         (!s.Aktiv ||
                         (s.AbgangsDatum != null &&
                         s.AbgangsDatum < morgen)));
-                if (wirdAm)
+                if (klasseGesperrt)
                 {
                     return Conflict("Die Klasse des Schülers ist inaktiv oder bereits ausgetreten. Es kann kein Gerät ausgegeben werden.");
                 }

@@ -15,8 +15,8 @@ namespace LeiheVerwaltung.Controllers
         {
             // The serializable transaction spans the code check, reads, save and audit log. Any
             // early return disposes it without commit, so nothing written here persists unless
-            // line 169 is reached.
-            await using var txLoad = await _db.Database.BeginTransactionAsync(
+            // the commit at the end is reached.
+            await using var tx = await _db.Database.BeginTransactionAsync(
                 System.Data.IsolationLevel.Serializable);
 
             if (!await VerwaltungscodeGuard.IstGueltigAsync(HttpContext, _db))
@@ -111,8 +111,8 @@ namespace LeiheVerwaltung.Controllers
                          z.Aktif && z.Id != id);
 
                 // This applies only to non-teachers whose departure date is unset or was derived
-                // from their class. A date entered any other way is handled by the block at line
-                // 150.
+                // from their class. A date entered any other way is handled by the last block
+                // below.
                 if (!otherActive && zimmet.Kullanici.Typ != "Lehrkraft"
                     && (zimmet.Kullanici.AbgangsDatum is null || zimmet.Kullanici.AbgangsDatumVonKlasse))
                 {
@@ -121,8 +121,8 @@ namespace LeiheVerwaltung.Controllers
                                     z.Id != id && !z.Aktif && z.IadeTarihi != null)
                         .Select(z => z.IadeTarihi)
                         .ToListAsync();
-                    // The Max is never null because the current loan's IadeTarihi was set on line
-                    // 48. For example, earlier returns on 10 June and this one on 3 July give 3
+                    // The Max is never null because the current loan's IadeTarihi was set above.
+                    // For example, earlier returns on 10 June and this one on 3 July give 3
                     // July.
                     var spaetesteRuecknahme = andereRuecknahmen
                         .Append(zimmet.IadeTarihi)
@@ -195,7 +195,7 @@ namespace LeiheVerwaltung.Controllers
                 $"Schüler-ID {zimmet.KullaniciId} → {tabletDurum}");
             // The commit comes last, so a failure while saving or auditing leaves no partial
             // return.
-            await txLoad.CommitAsync();
+            await tx.CommitAsync();
             return NoContent();
         }
     }

@@ -13,7 +13,7 @@ public partial class ZimmetlerController : ControllerBase
     /// edits the date, accessory state and device state of a closed loan.
     /// </summary>
     [HttpPost("{id}/rueckgabe-bearbeiten")]
-    public async Task<IActionResult> Rueckgabe(int id, [FromBody] RueckgabeBearbeitenDto dto)
+    public async Task<IActionResult> RueckgabeBearbeiten(int id, [FromBody] RueckgabeBearbeitenDto dto)
     {
         // The serializable transaction opens before any read, so the overlap check, the
         // departure-date update and the device state are decided on one consistent view; an early
@@ -39,8 +39,8 @@ public partial class ZimmetlerController : ControllerBase
             var diğerZimmetler = await _db.Zimmetler
                 .Where(z => z.KullaniciId == zimmet.KullaniciId && z.Id != id && !z.Aktif && z.IadeTarihi != null)
                 .Select(z => z.IadeTarihi).ToListAsync();
-            var anderDonem = await _db.Zimmetler.AnyAsync(z => z.KullaniciId == person.Id && z.Aktif);
-            if (!anderDonem)
+            var hatAktiveAusgabe = await _db.Zimmetler.AnyAsync(z => z.KullaniciId == person.Id && z.Aktif);
+            if (!hatAktiveAusgabe)
             {
                 // Max over the other returns plus this one; Append guarantees the list is never
                 // empty, so Max cannot throw.
@@ -59,12 +59,12 @@ public partial class ZimmetlerController : ControllerBase
                 .Select(z => z.IadeTarihi).ToListAsync();
             // Latest return across all of the person's closed loans, this one counted with its new
             // date; the time of day is dropped below.
-            var bestätigt = iadeTarihleri.Append(dto.IadeTarihi).Max()!.Value;
-            var datum = bestätigt.Date;
+            var spaetesteRuecknahme = iadeTarihleri.Append(dto.IadeTarihi).Max()!.Value;
+            var datum = spaetesteRuecknahme.Date;
             if (person.AbgangsDatumVonKlasse)
             {
-                var anderesDatum = await _db.Zimmetler.AnyAsync(z => z.KullaniciId == person.Id && z.Aktif);
-                ClassDepartureRules.Apply(person, sınıfAbgang, datum, anderesDatum);
+                var hatAktiveAusgabe = await _db.Zimmetler.AnyAsync(z => z.KullaniciId == person.Id && z.Aktif);
+                ClassDepartureRules.Apply(person, sınıfAbgang, datum, hatAktiveAusgabe);
             }
             else
             {
@@ -72,9 +72,8 @@ public partial class ZimmetlerController : ControllerBase
             }
         }
 
-        // Captures the values before they are overwritten; despite its name this string holds the
-        // old state and is logged as "Alt".
-        var neu = $"Datum:{zimmet.IadeTarihi:dd.MM.yyyy}|Offen:{zimmet.RueckgabeOffen}|Status:{zimmet.TabletDurumBeiRueckgabe}";
+        // Captures the values before they are overwritten, so the log entry records the old state.
+        var alt = $"Datum:{zimmet.IadeTarihi:dd.MM.yyyy}|Offen:{zimmet.RueckgabeOffen}|Status:{zimmet.TabletDurumBeiRueckgabe}";
         zimmet.IadeTarihi = dto.IadeTarihi;
         zimmet.RueckgabeBeschreibung = dto.RueckgabeBeschreibung;
         zimmet.RueckgabeNotlar = dto.RueckgabeNotlar;
@@ -129,7 +128,7 @@ public partial class ZimmetlerController : ControllerBase
         // Saved and logged before commit, so a failing log write rolls the whole change back.
         await _db.SaveChangesAsync();
         await _auditService.LogAsync("Rückgabe bearbeitet", "Zimmet", id,
-            $"Alt: {neu}");
+            $"Alt: {alt}");
         await tx.CommitAsync();
         return NoContent();
     }

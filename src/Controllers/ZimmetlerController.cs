@@ -48,7 +48,7 @@ namespace LeiheVerwaltung.Controllers
         /// Return payload: for each of the eight accessories, separate Vollstaendig, Schaden and
         /// Fehlt flags. They are independent bools, so nothing here stops a client from setting
         /// more than one for the same accessory. IadeTarihi is nullable here, unlike in
-        /// RueckgabeBeschreibung, so a return may be posted without a date.
+        /// RueckgabeBearbeitenDto, so a return may be posted without a date.
         /// </summary>
         public record IadeDto(
             DateTime? IadeTarihi,
