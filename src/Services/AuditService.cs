@@ -8,12 +8,12 @@ namespace LeiheVerwaltung.Services
 {
     public class AuditService
     {
-        private AppDbContext ctx;
-        private Microsoft.AspNetCore.Http.IHttpContextAccessor acc;
-        public AuditService(AppDbContext db, Microsoft.AspNetCore.Http.IHttpContextAccessor http)
+        private AppDbContext _db;
+        private IHttpContextAccessor _httpContextAccessor;
+        public AuditService(AppDbContext db, IHttpContextAccessor httpContextAccessor)
         {
-            ctx = db;
-            acc = http;
+            _db = db;
+            _httpContextAccessor = httpContextAccessor;
         }
 
         /// <summary>
@@ -23,12 +23,11 @@ namespace LeiheVerwaltung.Services
         {
             // Null outside a request or when nobody is signed in as administrator; the entry is
             // then saved without an actor.
-            var admId = acc.HttpContext?.Session.GetInt32("AdminBenutzerId");
-            var al = new Models.AuditLog { Timestamp = DateTime.Now, Aktion = aktion, Entitaet = entitaet, EntitaetId = entitaetId, Details = details, AdminBenutzerId = admId };
-            ctx.AuditLog.Add(al);
+            var adminId = _httpContextAccessor.HttpContext?.Session.GetInt32("AdminBenutzerId");
+            _db.AuditLog.Add(new AuditLog { Timestamp = DateTime.Now, Aktion = aktion, Entitaet = entitaet, EntitaetId = entitaetId, Details = details, AdminBenutzerId = adminId });
             // Saves the entry at once, together with any other pending changes on this shared
             // context.
-            await ctx.SaveChangesAsync();
+            await _db.SaveChangesAsync();
         }
     }
 }
