@@ -160,11 +160,7 @@ internal class Program
         // VertragService arbeitet pro Anfrage mit dem jeweiligen DbContext.
         builder.Services.AddScoped<VertragService>();
         builder.Services.AddSingleton<PdfService>();
-        builder.Services.AddSingleton(_ =>
-        {
-            var s = new BackupService(dbPath, dbPassword, Path.Combine(dataRoot, "Uploads"));
-            return s;
-        });
+        builder.Services.AddSingleton(_ => new BackupService(dbPath, dbPassword, Path.Combine(dataRoot, "Uploads")));
         // CORS nur fuer Entwicklung erforderlich (Vite dev server auf :5173)
         // In Production kommt Frontend von demselben localhost:5000 → gleiche Origin.
         builder.Services.AddCors(opt => opt.AddDefaultPolicy(policy =>
@@ -530,7 +526,7 @@ WHERE VerwaltungscodeHash IS NULL
             foreach (var sql in abgangsDatumBefehle)
             {
                 try { db.Database.ExecuteSqlRaw(sql); }
-                catch (SqliteException ex) when (ex.SqliteErrorCode == 1 && ex.Message.Contains("duplicate column", StringComparison.OrdinalIgnoreCase)) { }
+                catch (SqliteException ex) when (ex.SqliteErrorCode == raw.SQLITE_ERROR && ex.Message.Contains("duplicate column", StringComparison.OrdinalIgnoreCase)) { }
             }
             // Veraltete Spalte Vertraege.HtmlInhalt entfernen.
             MigriereLegacyVertragHtmlInhalt(db);
@@ -544,7 +540,7 @@ WHERE VerwaltungscodeHash IS NULL
             })
             {
                 try { db.Database.ExecuteSqlRaw(indexSql); }
-                catch (SqliteException ex) when (ex.SqliteErrorCode == 19)
+                catch (SqliteException ex) when (ex.SqliteErrorCode == raw.SQLITE_CONSTRAINT)
                 {
                     // Enthält die Datenbank bereits widersprüchliche Altdaten,
                     // wird sie nicht verändert.
@@ -687,12 +683,10 @@ WHERE VerwaltungscodeHash IS NULL
         app.MapControllers();
 
         // Server-Herunterfahren: nach Bestätigung im App-Fenster beenden
-        bool shutdownRequested = false;
         app.MapPost("/api/admin/beenden-anfrage", (IHostApplicationLifetime lifetime, BackupService backupSvc) =>
         {
             if (!AppWindowHost.BestaetigungSchliessen())
                 return Results.Ok(new { geschlossen = true });
-            shutdownRequested = true;
             try { if (backupSvc.IsRunning) backupSvc.TakeBackupNow(); } catch { }
             _ = Task.Delay(500).ContinueWith(_ => lifetime.StopApplication());
             return Results.Ok(new { geschlossen = false });
@@ -700,7 +694,6 @@ WHERE VerwaltungscodeHash IS NULL
 
         app.MapPost("/api/admin/shutdown", async (IHostApplicationLifetime lifetime, BackupService backupSvc, HttpContext ctx) =>
         {
-            shutdownRequested = true;
             if (backupSvc.IsRunning) backupSvc.TakeBackupNow();
             ctx.Response.ContentType = "text/html; charset=utf-8";
             await ctx.Response.WriteAsync(@"<!DOCTYPE html><html lang=""de""><head><meta charset=""UTF-8"">
